@@ -421,7 +421,7 @@ namespace xCTe
 			StreamWriter objCTe = new StreamWriter(chaveCTe.GetValue("PathPrincipal").ToString() +
 				"\\cte\\retornos\\" + chCTe + "-can.xml");
 
-			objCTe.WriteLine(ret);
+			objCTe.WriteLine(retCancel.OuterXml);
 			objCTe.Close();
 
 			// Only the approved-cancellation code triggers the distribution file. Other codes
@@ -753,8 +753,6 @@ namespace xCTe
 			ret = true;
 
 			XmlValidatingReader reader = new XmlValidatingReader(new XmlTextReader(new StreamReader(pathXML)));
-			// With no resolver, external references in the document are not fetched.
-			reader.XmlResolver = null;
 
 			XmlSchemaCollection myschema = new XmlSchemaCollection();
 
