@@ -32,7 +32,7 @@ namespace xCTe.testes
 		}
 
 		[Fact]
-		public void CodUFIBGE_SiglaMinusculaOuDesconhecidaDaZero()
+		public void CodUFIBGE_SiglaMinusculaDaZero()
 		{
 			Assert.Equal(0, util.CodUFIBGE("sp"));
 		}
