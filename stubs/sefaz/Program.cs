@@ -16,6 +16,7 @@ namespace sefaz
 	{
 		const string NS = "http://www.portalfiscal.inf.br/cte";
 		const string SOAP = "http://www.w3.org/2003/05/soap-envelope";
+		const string VerAplic = "STANDIN-1.0";
 
 		static long sequencia;
 		static string versao, cUF, tpAmb;
@@ -75,7 +76,7 @@ namespace sefaz
 		static string Responder(XmlElement msg)
 		{
 			string agora = Tag("dhRecbto", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
-			string inicio = Tag("tpAmb", tpAmb) + Tag("verAplic", "STANDIN-1.0");
+			string inicio = Tag("tpAmb", tpAmb) + Tag("verAplic", VerAplic);
 
 			switch (msg.LocalName)
 			{
@@ -88,7 +89,7 @@ namespace sefaz
 					foreach (XmlElement cte in msg.GetElementsByTagName("CTe", NS))
 						protocolos += Protocolo(cte, inicio, agora);
 					lotes[nRec] = protocolos;
-					return Raiz("retEnviCte", Tag("tpAmb", tpAmb) + Tag("cUF", cUF) + Tag("verAplic", "STANDIN-1.0") +
+					return Raiz("retEnviCte", Tag("tpAmb", tpAmb) + Tag("cUF", cUF) + Tag("verAplic", VerAplic) +
 						Status("103", "Lote recebido com sucesso") +
 						"<infRec>" + Tag("nRec", nRec) + agora + Tag("tMed", "1") + "</infRec>");
 
