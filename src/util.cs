@@ -270,7 +270,7 @@ namespace xCTe
 
 				//Texto do protocolo de retorno
 				StreamWriter txtprotocolorecebimento = new StreamWriter(chaveCTe.GetValue("PathPrincipal").ToString()
-					+ "\\" + nRec + "-pro-rec.xml");
+					+ "\\cte\\retornos\\" + nRec + "-pro-rec.xml");
 
 				// The file holds the whole InnerXml of the response wrapped in cteProc, with one
 				// file per receipt number.
