@@ -145,7 +145,9 @@ namespace xCTe
 				}
 
 				//Envia Mensagem
-				smtp.Send(mail);
+				using (mail)
+				using (mail.Attachments)
+					smtp.Send(mail);
 
 				return true;
 
