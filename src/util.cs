@@ -755,19 +755,23 @@ namespace xCTe
 			ret = true;
 
 			XmlValidatingReader reader = new XmlValidatingReader(new XmlTextReader(new StreamReader(pathXML)));
+			try
+			{
+				XmlSchemaCollection myschema = new XmlSchemaCollection();
 
-			XmlSchemaCollection myschema = new XmlSchemaCollection();
+				myschema.Add("http://www.portalfiscal.inf.br/cte", pathSchema);
 
-			myschema.Add("http://www.portalfiscal.inf.br/cte", pathSchema);
+				reader.Schemas.Add(myschema);
+				reader.ValidationEventHandler += new ValidationEventHandler(reader_ValidationEventHandler);
 
-			reader.Schemas.Add(myschema);
-			reader.ValidationEventHandler += new ValidationEventHandler(reader_ValidationEventHandler);
-
-			// Reading to the end is what raises the validation events. The loop needs no body.
-			while (reader.Read())
-			{ };
-
-			reader.Close();
+				// Reading to the end is what raises the validation events. The loop needs no body.
+				while (reader.Read())
+				{ };
+			}
+			finally
+			{
+				reader.Close();
+			}
 
 			return ret;
 
