@@ -1024,7 +1024,7 @@ namespace xCTe
 				//Gera o txt com o retorno
 				txtRetornoTxt.WriteLine(TirarAcentos(
 					"* " + e.Exception.Message + "\r\nPosicao: " + e.Exception.LinePosition.ToString() + "\r\nLinha: " +
-					e.Exception.LineNumber.ToString()), "Validacao de NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					e.Exception.LineNumber.ToString()));
 			}
 			finally
 			{
