@@ -368,13 +368,13 @@ namespace xCTe
 			XmlDocument inutilizacaoDoc = new XmlDocument();
 			inutilizacaoDoc.LoadXml(saida);
 
-			XmlNode retCancel = wsProxy.cteInutilizacaoCT(inutilizacaoDoc.DocumentElement);
+			XmlNode retInutilizacao = wsProxy.cteInutilizacaoCT(inutilizacaoDoc.DocumentElement);
 
 			if (trace)
-				MessageBox.Show(retCancel.InnerXml, "Retorno de Msg - CTeInutilizacao");
+				MessageBox.Show(retInutilizacao.InnerXml, "Retorno de Msg - CTeInutilizacao");
 
 			wsProxy.Dispose();
-			return retCancel.InnerText;
+			return retInutilizacao.InnerText;
 		}
 
 		/// <summary>
@@ -549,12 +549,12 @@ namespace xCTe
 				Application.StartupPath : chaveCTe.GetValue("PathPrincipal").ToString()) + "\\cte\\retornos\\" +
 				chCTe + "-sit.xml");
 
-			string rof = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
-			rof += "<retConsSitCTe versao=\"" + cabecMsg.versaoDados.Trim() +
+			string xmlSituacao = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
+			xmlSituacao += "<retConsSitCTe versao=\"" + cabecMsg.versaoDados.Trim() +
 				"\" xmlns=\"http://www.portalfiscal.inf.br/cte\" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">";
-			rof += retSit.InnerXml + "</retConsSitCTe>";
+			xmlSituacao += retSit.InnerXml + "</retConsSitCTe>";
 
-			objCTe.Write(rof);
+			objCTe.Write(xmlSituacao);
 			objCTe.Close();
 
 			chaveCTe.Close();
@@ -711,14 +711,14 @@ namespace xCTe
       string xmlStr = sr.ReadToEnd();
       sr.Close();
 
-      AssinaturaDigital assima = new AssinaturaDigital();
+      AssinaturaDigital assinatura = new AssinaturaDigital();
 
       System.Security.Cryptography.X509Certificates.X509Certificate2 X509Cert = new System.Security.Cryptography.X509Certificates.X509Certificate2();
       Certificado certificado = new Certificado();
 
       // The value "xxx" is passed on as an empty serial number.
       X509Cert = certificado.BuscaNroSerie(noSerieCert == "xxx" ? string.Empty : noSerieCert);
-      int resultado = assima.Assinar(xmlStr, tagUri, X509Cert);
+      int resultado = assinatura.Assinar(xmlStr, tagUri, X509Cert);
 
       // Files are written or moved only when Assinar returns 0. On any other result the input
       // stays where it is, and only the message is returned.
@@ -733,7 +733,7 @@ namespace xCTe
           File.Delete(pathDestino + "assinado\\" + arquivo + "-assinado.xml");
 
         StreamWriter sw = File.CreateText(pathDestino + "assinado\\" + arquivo + "-assinado.xml");
-        sw.Write(assima.XMLStringAssinado);
+        sw.Write(assinatura.XMLStringAssinado);
         sw.Close();
         sw.Dispose();
 
@@ -743,7 +743,7 @@ namespace xCTe
         File.Move(pathArquivo, pathDestino + "\\gerados\\" + arquivo + ".xml");
       }
 
-      return assima.mensagemResultado;
+      return assinatura.mensagemResultado;
     }
 
 		/// <summary>
@@ -851,10 +851,10 @@ namespace xCTe
 								Directory.CreateDirectory(pathCTe);
 
 							//Inicializa a stringbuilder 
-							StringBuilder strbDistNFe = new StringBuilder();
-							strbDistNFe.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+							StringBuilder strbDistCTe = new StringBuilder();
+							strbDistCTe.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
 
-							strbDistNFe.Append("<cteProc xmlns=\"http://www.portalfiscal.inf.br/cte\" versao=\"" +
+							strbDistCTe.Append("<cteProc xmlns=\"http://www.portalfiscal.inf.br/cte\" versao=\"" +
 							  chaveCTe.GetValue("verProc") +
 							  "\">");
 
@@ -863,21 +863,21 @@ namespace xCTe
 							{
 								// The same 38-character declaration strip as in CTeCancelamento.
 								// The signed file must be a single line.
-								strbDistNFe.Append(objReader.ReadLine().Remove(0, 38));
+								strbDistCTe.Append(objReader.ReadLine().Remove(0, 38));
 							}
 							objReader.Close();
 
-							strbDistNFe.Append("<protCTe versao=\"" + chaveCTe.GetValue("verProc") +
+							strbDistCTe.Append("<protCTe versao=\"" + chaveCTe.GetValue("verProc") +
 								"\" xmlns=\"http://www.portalfiscal.inf.br/cte\">");
 
-							strbDistNFe.Append(nodeProtocolo.InnerXml);
+							strbDistCTe.Append(nodeProtocolo.InnerXml);
 
-							strbDistNFe.Append("</protCTe>");
+							strbDistCTe.Append("</protCTe>");
 
-							strbDistNFe.Append("</cteProc>");
+							strbDistCTe.Append("</cteProc>");
 
 							StreamWriter txtDistSalva = new StreamWriter(pathCTe + chCTe + "-procCTe.xml");
-							txtDistSalva.Write(strbDistNFe.ToString());
+							txtDistSalva.Write(strbDistCTe.ToString());
 							txtDistSalva.Close();
 
 							distribuicao = pathCTe + chCTe + "-procCTe.xml";
