@@ -121,7 +121,7 @@ namespace xCTe
 				mail.Priority = MailPriority.Normal;
 
 				//Adiciona Anexo
-				string[] arqAnexo = pathFile.Split(Convert.ToChar(";"));
+				string[] arqAnexo = pathFile.Split(';');
 
 				// pathFile holds attachment paths separated by semicolons. Empty segments, such as
 				// one left by a trailing ";", are skipped.
@@ -134,7 +134,7 @@ namespace xCTe
 							// A missing attachment is reported but does not stop the send. The
 							// message goes out without that file.
 							if (!File.Exists(arqAnexo[i]))
-								MessageBox.Show("Anexo não encontrado!\r\n" + arqAnexo[i].ToString());
+								MessageBox.Show("Anexo não encontrado!\r\n" + arqAnexo[i]);
 							else
 							{
 								Attachment anexo = new Attachment(arqAnexo[i]);
@@ -559,7 +559,7 @@ namespace xCTe
 
 			chaveCTe.Close();
 			string retorno = retSit.InnerXml;
-			retorno = Convert.ToString(RetornaValorTag(retorno, "xMotivo") + " " + RetornaValorTag(retorno, "dhRecbto")).Trim().Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/cte\">", string.Empty) + "#" + RetornaValorTag(retorno, "nProt").Trim().Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/cte\">", string.Empty);
+			retorno = (RetornaValorTag(retorno, "xMotivo") + " " + RetornaValorTag(retorno, "dhRecbto")).Trim().Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/cte\">", string.Empty) + "#" + RetornaValorTag(retorno, "nProt").Trim().Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/cte\">", string.Empty);
 			string codRetorno = RetornaValorTag(retSit.InnerXml, "cStat").Replace("<cStat xmlns=\"http://www.portalfiscal.inf.br/cte\">", string.Empty);
 
 			string dist = string.Empty;
