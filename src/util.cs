@@ -713,11 +713,10 @@ namespace xCTe
 
       AssinaturaDigital assinatura = new AssinaturaDigital();
 
-      System.Security.Cryptography.X509Certificates.X509Certificate2 X509Cert = new System.Security.Cryptography.X509Certificates.X509Certificate2();
       Certificado certificado = new Certificado();
 
       // The value "xxx" is passed on as an empty serial number.
-      X509Cert = certificado.BuscaNroSerie(noSerieCert == "xxx" ? string.Empty : noSerieCert);
+      System.Security.Cryptography.X509Certificates.X509Certificate2 X509Cert = certificado.BuscaNroSerie(noSerieCert == "xxx" ? string.Empty : noSerieCert);
       int resultado = assinatura.Assinar(xmlStr, tagUri, X509Cert);
 
       // Files are written or moved only when Assinar returns 0. On any other result the input
